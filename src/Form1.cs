@@ -621,7 +621,7 @@ namespace Lector
 						isFinish = true;
 						for (int i = 0; i < sip_pages.Length; i++) 
 						{
-							if (sip_pages[i] == "") 
+							if (sip_pages[i] == null) 
 							{
 								isFinish = false;
 								waiting--;
@@ -1199,7 +1199,7 @@ namespace Lector
 					report.Add(new ReportEntry(sb3.ToString(), 254, report[i].sourceUrl));
 				}
 					
-				opProgress = 45 + progstep * origCount;
+				opProgress = 45 + progstep * i;
 			}
 			for (i = 0; i < origCount; i++) 
 			{
@@ -1440,8 +1440,8 @@ namespace Lector
 			}
 			else if (mode == 0) 
 			{
-				thread_pageUrl = url;
-				Thread dwThread = new Thread(new ThreadStart(this.ActualGetPage));
+				string pageBody = "";
+				Thread dwThread = new Thread(delegate() { pageBody = ActualGetPage(url); });
 				dwThread.Start();
 				while (!dwThread.Join(100))
 				{
@@ -1451,11 +1451,12 @@ namespace Lector
 						dwThread.Join();
 					}
 				}
+				return pageBody;
             }
 			return thread_pageBody;
 		}
 
-		private void ActualGetPage()
+		private string ActualGetPage(string url)
 		{
 			int attempts = 0;
 			HttpWebResponse resp = null;
@@ -1466,7 +1467,7 @@ namespace Lector
 			{
 				try
 				{
-					HttpWebRequest req = (HttpWebRequest) WebRequest.Create(thread_pageUrl);
+					HttpWebRequest req = (HttpWebRequest) WebRequest.Create(url);
 					req.ContentType = "text/html";
 					req.Method = "GET";
 					req.UserAgent = "Lector";
@@ -1515,7 +1516,7 @@ namespace Lector
 				}
 				attempts++;
 			}
-			thread_pageBody = data;
+			return data;
 		}
 
 		private void webBrowser0_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
