@@ -421,6 +421,19 @@ namespace Lector
 			}
 		}
 		
+		private string GetText2()
+		{
+			if (this.textBox2.InvokeRequired)
+			{
+				GetText1Callback d = new GetText1Callback(GetText2);
+				return ((string)this.Invoke(d, null));
+			}
+			else
+			{
+				return this.textBox2.Text;
+			}
+		}
+		
 		private void button1_Click(object sender, EventArgs e)
 		{
 			DisableAll();
@@ -520,7 +533,7 @@ namespace Lector
 
 			GetWord();
 			for (int i = 0; i < textTempl.Count; i++)
-				textTempl[i].templ = new Regex(textTempl[i].pattern.Replace("$word$", query.Replace(" ", @"\s")), RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.Singleline);
+				textTempl[i].templ = new Regex(textTempl[i].pattern.Replace("$word$", Regex.Escape(query).Replace(@"\ ", @"\s")), RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.Singleline);
 			double progstep = 90.0 / Math.Max(places.Count, 1);
 
 			for (int i = 0; i < places.Count; ++i)
@@ -551,9 +564,9 @@ namespace Lector
 		private void GetWord()
 		{
 			
-			query = textBox1.Text;
+			query = GetText1();
 			query = query.ToLower();
-			queryRegex = new Regex(query, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			queryRegex = new Regex(Regex.Escape(query), RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		}
 
 		internal int RunSearchInPlace(SearchPlace plc)
@@ -563,7 +576,7 @@ namespace Lector
 			opProgrStart = 0;
 			opProgrStep = 10;
 
-			string pageBody = GetPage(plc.url.Replace("$word$", query), plc.engineType);
+			string pageBody = GetPage(plc.url.Replace("$word$", Uri.EscapeDataString(query)), plc.engineType);
 			AddText("Page downloaded\r\n");
 
 			MatchCollection refMatch = plc.answer.Matches(pageBody);
@@ -574,9 +587,9 @@ namespace Lector
 				AddText(String.Format("Found {0} matches\r\n", refMatch.Count));
 				string pageAnswer = "";
 				for (int i = 0; i < refMatch.Count; i++) pageAnswer += refMatch[i].Value;
-				string pageRoot = plc.url.Replace("$word$", query);
+				string pageRoot = plc.url.Replace("$word$", Uri.EscapeDataString(query));
 				pageRoot = pageRoot.Substring(0, pageRoot.LastIndexOf('/') + 1);
-				pageAnswer = CorrectPageAnswer(pageAnswer, plc.url.Replace("$word$", query), plc.baseurl, pageRoot);
+				pageAnswer = CorrectPageAnswer(pageAnswer, plc.url.Replace("$word$", Uri.EscapeDataString(query)), plc.baseurl, pageRoot);
 
 				GetMeaningPart(pageAnswer, plc.type, plc.baseurl);
 
@@ -664,7 +677,7 @@ namespace Lector
 					for (int i = 0; i < count; i++)
 					{
 						sip_pages[i] = GetPage(sip_urls[i], 1);
-						webBrowser1.GoBack();
+						GoBack();
 						opProgress = ((double)i / Math.Max(count, i)) * 90 + 10;
 						opProgrStart = opProgress;
 					}
@@ -776,7 +789,7 @@ namespace Lector
 					for (int i = 0; i < count; i++)
 					{
 						sip_pages[i] = GetPage(sip_urls[i], 1);
-						webBrowser1.GoBack();
+						GoBack();
 						opProgress = ((double)i / Math.Max(count, i)) * 90 + 10;
 						opProgrStart = opProgress;
 					}
@@ -856,6 +869,9 @@ namespace Lector
 			re = new Regex(@"\sstyle=.+?(?:[\s>\r\n])", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			instr = re.Replace(instr, "");
 
+			re = new Regex(@"\son\w+=(?:""[^""]*""|'[^']*'|[^\s>]*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			instr = re.Replace(instr, "");
+
 			re = new Regex(@"<!--.+?-->", RegexOptions.Singleline);
 			instr = re.Replace(instr, "");
 
@@ -910,7 +926,7 @@ namespace Lector
 			int reportIndex = 0;
 			opProgress = 30;
 			AddText("left " + count.ToString() + "\r\n" + "Re-analyzing each entry...0000");
-			int idx = textBox2.Text.IndexOf("0000");
+			int idx = GetText2().LastIndexOf("0000");
 			double progstep = 70.0 / Math.Max(al.Count, 1);
 			for (int i = 0; i < al.Count; i++) 
 			{
@@ -1132,40 +1148,46 @@ namespace Lector
 
 			int i;
 
-			while ((s = sr.ReadLine()) != null)
+			try
 			{
-				if (s.IndexOf("$word$") != -1) s = s.Replace("$word$", GetText1());
-				if (s.IndexOf("$datetime$") != -1) s = s.Replace("$datetime$", timestamp);
-				if (s.IndexOf("$timespan$") != -1) s = s.Replace("$timespan$", tss);
-
-				fieldpos = s.IndexOf("$datafield$");
-				if (fieldpos != -1)
+				while ((s = sr.ReadLine()) != null)
 				{
-					outDataType = Convert.ToByte(s.Substring(fieldpos + 11, 3));
-					s = s.Remove(0, 14); // remove other html-tags that used as datafield in out-file
+					if (s.IndexOf("$word$") != -1) s = s.Replace("$word$", GetText1());
+					if (s.IndexOf("$datetime$") != -1) s = s.Replace("$datetime$", timestamp);
+					if (s.IndexOf("$timespan$") != -1) s = s.Replace("$timespan$", tss);
 
-					for (i = 0; i < report.Count; i++) 
+					fieldpos = s.IndexOf("$datafield$");
+					if (fieldpos != -1)
 					{
-						if (report[i].body != "") 
+						outDataType = Convert.ToByte(s.Substring(fieldpos + 11, 3));
+						s = s.Remove(0, 14); // remove other html-tags that used as datafield in out-file
+
+						for (i = 0; i < report.Count; i++) 
 						{
-							if ((outDataType == 0 && report[i].type < 201) ||
-                               (outDataType == 1 && report[i].type > 200 && report[i].type < 254) ||
-                               (outDataType == 2 && report[i].type == 254 && checkBox1.Checked))
-                            {
-								string outstr = s;
-								outstr = outstr.Replace("$data$", report[i].body);
-								outstr = outstr.Replace("$source$", "<a href=\"" + report[i].sourceUrl + "\">" + report[i].sourceUrl + "</a>");
-								sw.WriteLine(outstr);
+							if (report[i].body != "") 
+							{
+								if ((outDataType == 0 && report[i].type < 201) ||
+                                   (outDataType == 1 && report[i].type > 200 && report[i].type < 254) ||
+                                   (outDataType == 2 && report[i].type == 254 && checkBox1.Checked))
+                                {
+									string outstr = s;
+									outstr = outstr.Replace("$data$", report[i].body);
+									outstr = outstr.Replace("$source$", "<a href=\"" + WebUtility.HtmlEncode(report[i].sourceUrl) + "\">" + WebUtility.HtmlEncode(report[i].sourceUrl) + "</a>");
+									sw.WriteLine(outstr);
+								}
 							}
 						}
 					}
+					else sw.WriteLine(s);
 				}
-				else sw.WriteLine(s);
-			}
 
-			opProgress = 100;
-			sw.Close();
-			sr.Close();
+				opProgress = 100;
+			}
+			finally
+			{
+				sw.Close();
+				sr.Close();
+			}
 			opProgress = 0;
 		}
 
@@ -1456,6 +1478,15 @@ namespace Lector
 			return thread_pageBody;
 		}
 
+		delegate bool GoBackCallback();
+		// goes back in webBrowser on its own thread, and waits for that page so that it can't land in the next one
+		private void GoBack()
+		{
+			thread_pageBody = "";
+			if ((bool)this.Invoke(new GoBackCallback(this.webBrowser1.GoBack)))
+				for (int i = 0; thread_pageBody == "" && i < 600; i++) Thread.Sleep(100);
+		}
+
 		private string ActualGetPage(string url)
 		{
 			int attempts = 0;
@@ -1567,7 +1598,7 @@ namespace Lector
 				thread_pageBody = "no data";
 				return;
 			}
-			if (!Regex.IsMatch(e.Url.OriginalString, GetText1()))
+			if (!Regex.IsMatch(e.Url.OriginalString, Regex.Escape(GetText1())))
 			{
 				e.Cancel = true;
 				thread_pageBody = "no data";

@@ -32,9 +32,10 @@ namespace Lector
 
 			System.IO.StreamReader sr = new System.IO.StreamReader(fn);
 
-			codepage = Convert.ToInt32(sr.ReadLine() );
+			string firstLine = sr.ReadLine();
 
 			sr.Close();
+			codepage = Convert.ToInt32(firstLine);
 			sr = new System.IO.StreamReader(fn, System.Text.Encoding.GetEncoding(codepage));
 
 			// Skips the code page line on the second pass.
@@ -65,8 +66,9 @@ namespace Lector
 		{
 			System.IO.StreamReader sr = new System.IO.StreamReader(dir + "\\language.def");
 
-			codepage = Convert.ToInt32(sr.ReadLine() );
+			string firstLine = sr.ReadLine();
 			sr.Close();
+			codepage = Convert.ToInt32(firstLine);
 			sr = new System.IO.StreamReader(dir + "\\language.def", System.Text.Encoding.GetEncoding(codepage));
 
 			sr.ReadLine();

@@ -40,7 +40,8 @@ def dictionary(path, query):
     if len(parts) == 4 and parts[1] == "article" and parts[2] in WORDS and parts[3].isdigit():
         examples = WORDS[parts[2]]["examples"]
         if int(parts[3]) < len(examples):
-            return page(parts[2], "<h1>%s</h1>\n<p>%s</p>" % (html.escape(parts[2]), examples[int(parts[3])]))
+            return page(parts[2], '<h1>%s</h1>\n<p ondblclick="lookUp(this)">%s</p>'
+                        % (html.escape(parts[2]), examples[int(parts[3])]))
     return None
 
 

@@ -35,11 +35,17 @@ namespace Lector.Tests
 				Assert.Contains("<p>The apple tree in the garden is old.</p> <small><a href=\"http://www.dictionary.example/article/apple/1\">", part[2]);
 				Assert.Equal(2, part[2].Split(new[] { "<div>" }, System.StringSplitOptions.None).Length - 1);
 				Assert.DoesNotContain("<div>", part[3]);
+				Assert.DoesNotContain("ondblclick", part[2]);
 
 				part = Find(form, "apple", true);
 				Assert.Contains("www.notes.example: the round fruit", part[3]);
 				Assert.Contains("<a href=\"http://www.forum.example/apple\">", part[3]);
 				Assert.DoesNotContain("www.notes.example", part[1] + part[2]);
+
+				// Signs that mean something in a pattern or an address are looked up as typed.
+				part = Find(form, "c++", false);
+				Assert.Contains("<p>c++ (noun) - a programming language that grew out of C.</p>", part[1]);
+				Assert.Contains("<p>The game is written in c++ for speed.</p>", part[2]);
 			}
 		}
 
