@@ -274,7 +274,7 @@ namespace Lector
 			this.webBrowser1.ProgressChanged += new System.Windows.Forms.WebBrowserProgressChangedEventHandler(this.webBrowser1_ProgressChanged);
 			this.webBrowser1.Navigating += new System.Windows.Forms.WebBrowserNavigatingEventHandler(this.webBrowser1_Navigating);
 			this.webBrowser1.NewWindow += new System.ComponentModel.CancelEventHandler(this.webBrowser1_NewWindow);
-			this.webBrowser1.DocumentCompleted += new System.Windows.Forms.WebBrowserDocumentCompletedEventHandler(this.webBrowser0_DocumentCompleted);
+			this.webBrowser1.DocumentCompleted += new System.Windows.Forms.WebBrowserDocumentCompletedEventHandler(this.webBrowser1_DocumentCompleted);
 			// 
 			// pictureBox1
 			// 
@@ -1550,7 +1550,7 @@ namespace Lector
 			return data;
 		}
 
-		private void webBrowser0_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+		private void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
 		{
 			thread_pageBody = webBrowser1.Document.Body.InnerHtml;
 		}

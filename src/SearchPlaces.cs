@@ -8,7 +8,7 @@ namespace Lector
 	internal class SearchPlace
 	{
 		internal SearchPlace() {}
-		internal SearchPlace(string inUrl, Regex inanswer, int inRating) {url=inUrl; answer=inanswer; maxrefs=inRating;}
+		internal SearchPlace(string inUrl, Regex inAnswer, int inMaxrefs) {url=inUrl; answer=inAnswer; maxrefs=inMaxrefs;}
 
 		internal byte type;
 		internal byte engineType;
