@@ -754,7 +754,7 @@ namespace Lector
 							}
 						}
 						
-						opProgress = ((double)waiting / (double)count) * 100;
+						opProgress = ((double)waiting / count) * 100;
 
 						Thread.Sleep(100);
 					}
@@ -931,7 +931,7 @@ namespace Lector
 			for (int i = 0; i < al.Count; i++) 
 			{
 				RemoveText(idx, 4);
-				AddText(((int)(i + 1)).ToString("0000"));
+				AddText((i + 1).ToString("0000"));
 				if (startIdx[i] != -1) 
 				{
 					reportIndex = report.Add(new ReportEntry((string)s.GetValue(i), plcType, pageUrl));
@@ -947,7 +947,7 @@ namespace Lector
 		internal void GetPageThread()
 		{
 			int i = Convert.ToInt32(Thread.CurrentThread.Name);
-			sip_pages[i] = GetPage(sip_urls[Convert.ToInt32(Thread.CurrentThread.Name)], 0);
+			sip_pages[i] = GetPage(sip_urls[i], 0);
 		}
 
 		internal void RunSearchInPage(string page, string partUrl, SearchPlace plc)
@@ -1076,8 +1076,7 @@ namespace Lector
 			str = str.Replace("\"" + query + "\"", query);
 			str = str.Replace("'" + query + "'", query);
 
-			byte type = 255;
-			type = GetTextType(str);
+			byte type = GetTextType(str);
 			if (type != 255) 
 			{
 				inRep.type = type;
