@@ -61,7 +61,7 @@ namespace Lector
 
 		internal Thread [] sip_threads;
 		internal string [] sip_urls, sip_pages;
-		internal string thread_pageBody, thread_pageUrl;
+		internal string thread_pageBody;
 		private PictureBox pictureBox1;
 		private ContextMenuStrip contextMenuStrip1;
 		private ToolStripMenuItem aboutToolStripMenuItem;
@@ -576,7 +576,8 @@ namespace Lector
 			opProgrStart = 0;
 			opProgrStep = 10;
 
-			string pageBody = GetPage(plc.url.Replace("$word$", Uri.EscapeDataString(query)), plc.engineType);
+			string pageUrl = plc.url.Replace("$word$", Uri.EscapeDataString(query));
+			string pageBody = GetPage(pageUrl, plc.engineType);
 			AddText("Page downloaded\r\n");
 
 			MatchCollection refMatch = plc.answer.Matches(pageBody);
@@ -587,9 +588,8 @@ namespace Lector
 				AddText(String.Format("Found {0} matches\r\n", refMatch.Count));
 				string pageAnswer = "";
 				for (int i = 0; i < refMatch.Count; i++) pageAnswer += refMatch[i].Value;
-				string pageRoot = plc.url.Replace("$word$", Uri.EscapeDataString(query));
-				pageRoot = pageRoot.Substring(0, pageRoot.LastIndexOf('/') + 1);
-				pageAnswer = CorrectPageAnswer(pageAnswer, plc.url.Replace("$word$", Uri.EscapeDataString(query)), plc.baseurl, pageRoot);
+				string pageRoot = pageUrl.Substring(0, pageUrl.LastIndexOf('/') + 1);
+				pageAnswer = CorrectPageAnswer(pageAnswer, pageUrl, plc.baseurl, pageRoot);
 
 				GetMeaningPart(pageAnswer, plc.type, plc.baseurl);
 
